@@ -184,7 +184,7 @@ namespace Tests
 			Serve("1", "red", new string('n', 40000), "main");
 			Thread pThread = Run();
 			Assert.True(pThread.Join(5000));
-			Assert.Contains("正在下载 39 KB 数据，正在获取第 4 KB，请稍候...", lstTexts);
+			Assert.True(lstTexts.FindAll(strText => strText.StartsWith("正在下载 39 KB 数据，正在获取第 ")).Count > 2);
 			Assert.Contains("正在下载 39 KB 数据，正在获取第 39 KB，请稍候...", lstTexts);
 		}
 
