@@ -8,7 +8,7 @@ export MONO_IOMAP=all LD_LIBRARY_PATH="$PWD/stubs" PRELOAD="$PWD/stubs/libUser32
 SERVED_DIR=$PWD/stubs/data
 [ "$1" = test ] && export SERVED_DIR=$(mktemp -d)
 python3 stubs/server.py 8765 "$SERVED_DIR" 2>/dev/null & SERVER=$!
-trap 'kill $SERVER' EXIT
+trap 'kill $SERVER; [ "$1" != test ] || rm -rf "$SERVED_DIR"' EXIT
 if [ "$1" = test ]
 then
 	dotnet build tests -v q -nologo

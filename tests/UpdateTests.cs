@@ -58,6 +58,20 @@ namespace Tests
 				+ "RedTrading.DownUrl=http://updates.example/RedIni/RedTrading.exe\r\nRedTrading.MD5Code=" + (strMainMD5 ?? MD5(strMain)) + "\r\n");
 		}
 
+		// Puts the components that are given next to the program, as its installed copies
+		private static void Install(string strRedDll, string strNPOI, string strMain)
+		{
+			string[] arrContents = { strRedDll, strNPOI, strMain };
+			string[] arrNames = { "RedDll.dll", "NPOI.dll", "RedTrading.exe" };
+			for (int i = 0; i < 3; i++)
+			{
+				if (arrContents[i] != null)
+				{
+					File.WriteAllText(pAppDir + arrNames[i], arrContents[i]);
+				}
+			}
+		}
+
 		private string Label(string strName)
 		{
 			return ((Label)typeof(frmMain).GetField(strName, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(pForm)).Text;
@@ -104,9 +118,7 @@ namespace Tests
 		[Fact]
 		public void StartCreatesUpdateDirAndOpensDialog()
 		{
-			File.WriteAllText(pAppDir + "RedDll.dll", "red");
-			File.WriteAllText(pAppDir + "NPOI.dll", "npoi");
-			File.WriteAllText(pAppDir + "RedTrading.exe", "main");
+			Install("red", "npoi", "main");
 			Serve("1", "red", "npoi", "main");
 			Thread pThread = Start();
 			Assert.True(Directory.Exists(pAppDir + "Update"));
@@ -134,8 +146,7 @@ namespace Tests
 		[Fact]
 		public void DownloadsOnlyChangedComponentsAndStopsOnMD5Mismatch()
 		{
-			File.WriteAllText(pAppDir + "RedDll.dll", "red");
-			File.WriteAllText(pAppDir + "NPOI.dll", "npoi 1");
+			Install("red", "npoi 1", null);
 			Serve("1", "red", "npoi 2", "main 2", MD5("main 3"));
 			Thread pThread = Run();
 			Assert.Equal("主程序下载失败。", Label("labTitle"));
@@ -151,9 +162,7 @@ namespace Tests
 		[Fact]
 		public void InstallsDownloadsAndClosesItself()
 		{
-			File.WriteAllText(pAppDir + "RedDll.dll", "red 1");
-			File.WriteAllText(pAppDir + "NPOI.dll", "npoi 1");
-			File.WriteAllText(pAppDir + "RedTrading.exe", "main 1");
+			Install("red 1", "npoi 1", "main 1");
 			Serve("1", "red 2", "npoi 2", "main 2");
 			Thread pThread = Run();
 			Assert.True(pThread.Join(5000));
@@ -179,8 +188,7 @@ namespace Tests
 		[Fact]
 		public void ShowsDownloadProgress()
 		{
-			File.WriteAllText(pAppDir + "RedDll.dll", "red");
-			File.WriteAllText(pAppDir + "RedTrading.exe", "main");
+			Install("red", null, "main");
 			Serve("1", "red", new string('n', 40000), "main");
 			Thread pThread = Run();
 			Assert.True(pThread.Join(5000));
