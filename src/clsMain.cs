@@ -138,6 +138,7 @@ namespace RedUpdate
 				}
 				sw.Flush();
 				sw.Close();
+				wRes.Close();
 				SendMessage(handle,pDownMsg,(uint)lngStreamLength,(uint)lngStreamLength);
 				return true;
 			}

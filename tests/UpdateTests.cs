@@ -22,12 +22,6 @@ namespace Tests
 		private readonly List<string> lstTexts = new List<string>();
 		private frmMain pForm;
 
-		static UpdateTests()
-		{
-			// the program leaves each download's response open: it makes at most three a run, these tests many in one process
-			System.Net.ServicePointManager.DefaultConnectionLimit = 100;
-		}
-
 		public UpdateTests()
 		{
 			Directory.CreateDirectory(pServedDir);
