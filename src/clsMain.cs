@@ -74,19 +74,15 @@ namespace RedUpdate
 		{
 			get
 			{
-				string strVer = "";
 				string strRedTradingExePathName;
 				strRedTradingExePathName = Application.StartupPath + "\\RedTrading.exe";
 				if(File.Exists(strRedTradingExePathName))
 				{
 					System.Reflection.Assembly pAssembly;
 					pAssembly = System.Reflection.Assembly.LoadFile(strRedTradingExePathName);
-					Version v = pAssembly.GetName().Version;
-					strVer = v.ToString();
-					return strVer.Replace(".","");
+					return pAssembly.GetName().Version.ToString().Replace(".","");
 				}
-				strVer = "1000";
-				return strVer;
+				return "1000";
 			}
 		}
 		//更新程序的地址
@@ -189,9 +185,7 @@ namespace RedUpdate
 				return strData.Substring(intStart+strKey1.Length);
 			}
 			intStart = intStart + strKey1.Length;
-			int len = intEnd - intStart;
-			string strResult = strData.Substring(intStart,len);
-			return strResult;
+			return strData.Substring(intStart,intEnd - intStart);
 		}
 	}
 }
