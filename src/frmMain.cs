@@ -250,7 +250,6 @@ namespace RedUpdate
 			string strDownPathName;
 			string strMD5Code = clsMain.GetKeyData(pRedIni,"RedTrading.MD5Code=","\r\n");
 			string strCurMD5Code;
-			strCurMD5Code = "";
 			strDownUrl = clsMain.GetKeyData(pRedIni,"RedTrading.DownUrl=","\r\n");
 			strDownPathName = clsMain.pUpdateDir + "\\RedTrading.exe";
 			strCurMD5Code = clsMain.GetFileMD5Code(Application.StartupPath + "\\RedTrading.exe");
